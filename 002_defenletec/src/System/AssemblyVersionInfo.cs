@@ -1,0 +1,23 @@
+using System.Reflection;
+
+namespace System
+{
+	public static class AssemblyVersionInfo
+	{
+		private static T GetAssemblyAttribute<T>() where T : Attribute
+		{
+			var assembly = Assembly.GetEntryAssembly();
+			return (T)Attribute.GetCustomAttribute(assembly!, typeof(T));
+		}
+
+		public static string? InformationalVersion => GetAssemblyAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+
+		public static string? Version => GetAssemblyAttribute<AssemblyVersionAttribute>()?.Version;
+
+		public static string? Description => GetAssemblyAttribute<AssemblyDescriptionAttribute>()?.Description;
+
+		public static string? Copyright => GetAssemblyAttribute<AssemblyCopyrightAttribute>()?.Copyright;
+
+		public static string? Product => GetAssemblyAttribute<AssemblyProductAttribute>()?.Product;
+	}
+}
