@@ -75,8 +75,7 @@ namespace de.fenletec.canlibcore
         public string DataText => Data.FormatAsCanData();
         public override string ToString()
         {
-            // Uses 12-hour "hh" without AM/PM, so morning and afternoon times print alike.
-            return $"{Timestamp:hh:mm:ss.fff} {Data.FormatCanMessage(Id)}";
+            return $"{Timestamp:HH:mm:ss.fff} {Data.FormatCanMessage(Id)}";
         }
     }
 }

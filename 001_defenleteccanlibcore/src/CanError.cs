@@ -1,0 +1,11 @@
+namespace de.fenletec.canlibcore
+{
+    public enum CanError
+    {
+        Ok,
+        BusHeavy,
+        BusOff,
+        DriverError,
+        Exception,
+    }
+}
