@@ -209,7 +209,7 @@ namespace de.fenletec.fwtools
                 }
 
                 outFileWriter.Write(bl.Data);
-                var crc = new CRC32().ComputeHash(bl.Data);
+                var crc = new Crc32().ComputeHash(bl.Data);
                 outFileWriter.Write(crc);
             }
         }

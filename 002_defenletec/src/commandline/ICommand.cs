@@ -1,0 +1,9 @@
+namespace de.fenletec.commandline
+{
+    public interface ICommand
+    {
+        string[] Parameters { get; set; }
+
+        int Run();
+    }
+}
