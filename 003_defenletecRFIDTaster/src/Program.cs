@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Text;
 using System.Threading;
 using de.fenletec.canlibcore;
-using de.fenletec.FwTools.Core;
 using System.Threading.Tasks;
 
 namespace de.fenletec.RFIDTaster
@@ -151,17 +150,17 @@ namespace de.fenletec.RFIDTaster
         {
             Options newOptions = 0;
             if (em4100)
-                newOptions = newOptions | Options.em4100;
+                newOptions = newOptions | Options.EM4100;
             if (hitag2)
-                newOptions = newOptions | Options.hitag2;
+                newOptions = newOptions | Options.Hitag2;
             if (mifare)
-                newOptions = newOptions | Options.mifare;
+                newOptions = newOptions | Options.Mifare;
             if (aes)
-                newOptions = newOptions | Options.aes;
+                newOptions = newOptions | Options.AES;
             if (phone)
-                newOptions = newOptions | Options.phone;
+                newOptions = newOptions | Options.PHONE;
             if (rfidBeep)
-                newOptions = newOptions | Options.rfidBeep;
+                newOptions = newOptions | Options.RfidSignal;
 
             SetOptions(newOptions);
         }
@@ -229,8 +228,8 @@ namespace de.fenletec.RFIDTaster
         public void SetSignalColor(char no, uint value)
         {
             // The index is added to the enum as its numeric value, so (char)2 selects the command
-            // two after cmdSetSignalColor0, while the digit '2' would add 50.
-            SendCommand((Command)(Command.cmdSetSignalColor0 + no),
+            // two after cmdSetColor, while the digit '2' would add 50.
+            SendCommand((Command)(Command.cmdSetColor + no),
                         (w) =>
                         {
                             // Sends bits 16-23, 8-15 and 0-7 in that order and drops bits 24-31.
@@ -243,13 +242,13 @@ namespace de.fenletec.RFIDTaster
 
         public void SetBeepFrequency(char no, UInt16 value)
         {
-            SendCommand((Command)(Command.cmdSetBeepFrequency0 + no),
+            SendCommand((Command)(Command.cmdSetBeepFrequency + no),
                         (w) => { w.Write(value); });
         }
 
         public void SetSignalTime(char no, UInt16 value)
         {
-            SendCommand((Command)(Command.cmdSetSignalTime0 + no),
+            SendCommand((Command)(Command.cmdSetDuration0 + no),
                         (w) => { w.Write(value); });
         }
 

@@ -77,8 +77,8 @@ namespace de.fenletec.RFIDTaster
 
                 writeOutputDelegate($"Flashing {devices.Count} with broadcast={broadcast}", ConsoleColor.White);
                 // enter bootloader
-                var enterCmd = flashBl ? Command.cmdStartBootloader : Command.cmdStartUpdateMode;
-                var desiredMode = flashBl ? OperatingMode.Bootloader : OperatingMode.Applicaton;
+                var enterCmd = flashBl ? Command.cmdBootloaderUpdateEnter : Command.cmdFirmwareUpdateEnter;
+                var desiredMode = flashBl ? OperatingMode.Bootloader : OperatingMode.Application;
                 d.SendCommand(enterCmd, null, broadcast);
                 // Polls every 200 ms; gives up after about 52 polls, roughly ten seconds.
                 for (var i = 0; ; i++)

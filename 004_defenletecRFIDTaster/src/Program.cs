@@ -134,7 +134,7 @@ namespace de.fenletec.RFIDTaster
 
             using (ICanDevice can = CanDevice.Create(canDevice))
             {
-                can.SetOption(CanDeviceOption.BaudRate, baudrate);
+                can.SetOption(CanDeviceOption.Baudrate, baudrate);
                 using (RfidService service = new RfidService(can))
                 {
 
