@@ -35,7 +35,6 @@ namespace de.fenletec.h86version
                     try
                     {
                         version = new H86Version(headerMatch);
-                        textBetweenVersions.Clear();
                     }
                     catch {}
 
@@ -46,6 +45,7 @@ namespace de.fenletec.h86version
                             previous.Changes = textBetweenVersions.ToArray();
                             yield return previous;
                         }
+                        textBetweenVersions.Clear();
 
                         previous = version;
                     }
