@@ -9,8 +9,8 @@
  *   VCAN_CARD     hex bytes of a Mifare card that every device reads every 3 s, e.g. 04A1B2C3
  *
  * A device takes a host frame whose target id (payload bytes 0-3) is its id or 0 and behaves as
- * the project's code expects of a real one: status every 500 ms, version at start and after each
- * mode change, update mode enter/leave, options, and the flash CRC computed from what it is sent.
+ * the project's code expects of a real one: status every 500 ms, version when a host joins the bus
+ * and after each mode change, update mode enter/leave, options, and the flash CRC computed from what it is sent.
  */
 #include <errno.h>
 #include <pthread.h>
@@ -265,7 +265,10 @@ int bind(int fd, const struct sockaddr_can *addr, unsigned int length)
     if (s && (length < sizeof(struct sockaddr_can) - 16 || addr->can_family != PF_CAN || addr->can_ifindex != 1))
         errno = ENODEV;
     else if (s) {
+        /* The devices announce their versions to a host that joins the bus. */
         s->bound = 1;
+        for (int i = 0; i < device_count; i++)
+            send_version(&devices[i]);
         result = 0;
     }
     pthread_mutex_unlock(&lock);
