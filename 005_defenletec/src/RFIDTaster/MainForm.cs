@@ -76,7 +76,7 @@ namespace de.fenletec.RFIDTaster
             {
                 if (service == null || dialog.ShowDialog(this) != DialogResult.OK)
                     return;
-                var targets = (devices.SelectedItems.Count > 0 ? (IEnumerable<object>)devices.SelectedItems.Cast<object>() : devices.Items.Cast<object>()).Cast<RfidTaster>().ToList();
+                var targets = (devices.SelectedItems.Count > 0 ? (System.Collections.IEnumerable)devices.SelectedItems : devices.Items).Cast<RfidTaster>().ToList();
                 flash.Enabled = false;
                 try
                 {
