@@ -106,11 +106,35 @@ namespace tests
                 can.Error += (s, e) => { error = e; raised.Set(); };
                 can.Start();
                 Assert.True(raised.Wait(5000));
+                var thread = ReceiveThread(can);
                 can.Stop();
+                Assert.False(thread.IsAlive);
                 Assert.Equal(CanError.Exception, error.Error);
                 Assert.IsType<CanException>(error.Exception);
             }
         }
+
+        [Fact]
+        public void PeakAdapterSendsExtendedRemoteFramesAndEndsItsThreadOnStop()
+        {
+            var type = typeof(CanDevice).Assembly.GetType("de.fenletec.canlibcore.windows.peak.PeakCanWindows");
+            using (var can = (ICanDevice)Activator.CreateInstance(type, new object[] { null }))
+            {
+                CanMessageEventArgs echo = null;
+                can.MessageReceived += (s, e) => echo = e;
+                can.RemoteRequest(0x80000123);
+                Assert.Equal(0x80000123u, echo.Id);
+                Assert.True(echo.RemoteRequest);
+
+                can.Start();
+                var thread = ReceiveThread(can);
+                can.Stop();
+                Assert.False(thread.IsAlive);
+            }
+        }
+
+        private static Thread ReceiveThread(ICanDevice can)
+            => (Thread)can.GetType().GetField("receiveThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(can);
 
         private class QueueingContext : SynchronizationContext
         {

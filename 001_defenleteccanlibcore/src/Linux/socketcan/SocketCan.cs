@@ -203,8 +203,11 @@ namespace de.fenletec.canlibcore.Linux.socketcan
         {
             if (!running)
                 return;
-            // The thread sees running turn false within one 50 ms read and closes the socket.
+            // The thread sees running turn false within one 50 ms read and closes the socket; it is
+            // joined, so that a following Start never runs beside it.
             running = false;
+            if (receiveThread != Thread.CurrentThread)
+                receiveThread.Join();
             receiveThread = null;
         }
 

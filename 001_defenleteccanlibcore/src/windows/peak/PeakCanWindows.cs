@@ -261,7 +261,7 @@ namespace de.fenletec.canlibcore.windows.peak
                 // Remote Frame
                 SendMessage(new TPCANMsg()
                 {
-                    MSGTYPE = Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_RTR,
+                    MSGTYPE = Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_RTR | Peak.Can.Basic.TPCANMessageType.PCAN_MESSAGE_EXTENDED,
                     ID = id,
                     DATA = new byte[8],
                     LEN = 0
@@ -377,8 +377,8 @@ namespace de.fenletec.canlibcore.windows.peak
                                 TPCANTimestamp itsTimeStamp;
 
                                 // An auto-reset event may signal once for several queued frames,
-                                // so the queue is drained until it reports empty.
-                                while ((stsResult = PCANBasic.Read(_adapter, out msg, out itsTimeStamp)) != TPCANStatus.PCAN_ERROR_QRCVEMPTY)
+                                // so the queue is drained until it reports empty or a read fails.
+                                while ((stsResult = PCANBasic.Read(_adapter, out msg, out itsTimeStamp)) == TPCANStatus.PCAN_ERROR_OK)
                                 {
                                     // We got a message, read all of the available messages
                                     // before exiting
@@ -393,6 +393,8 @@ namespace de.fenletec.canlibcore.windows.peak
                 catch (Exception ex)
                 {
                     OnError(new CanErrorEventArgs(CanError.Exception, null, ex));
+                    // Released so that the retry's Initialize finds the channel free.
+                    PCANBasic.Uninitialize(_adapter);
                 }
 
                 // Wait five seconds
@@ -428,8 +430,10 @@ namespace de.fenletec.canlibcore.windows.peak
             if (!running)
                 return;
             running = false;
-            // The thread is not joined. It sees running turn false within one 50 ms wait and
-            // uninitializes the channel again on exit.
+            // The thread sees running turn false within one 50 ms wait and uninitializes the
+            // channel again on exit; it is joined, so that a following Start never runs beside it.
+            if (receiveThread != Thread.CurrentThread)
+                receiveThread.Join();
             receiveThread = null;
             PCANBasic.Uninitialize(_adapter);
         }
@@ -547,11 +551,11 @@ namespace de.fenletec.canlibcore.windows.peak
             // Hardware time is micros plus millis in microseconds. For example, millis 1500 and
             // micros 250 give 1,500,250 us.
             long us = itsTimeStamp.micros + 1000L * itsTimeStamp.millis;
-            // A nonzero overflow adds 2^32 ms, i.e. 4294967296000 us, because the millisecond
+            // Each overflow adds 2^32 ms, i.e. 4294967296000 us, because the millisecond
             // counter wraps at 32 bits.
             if (itsTimeStamp.millis_overflow != 0)
             {
-                us += 4294967296000L;
+                us += 4294967296000L * itsTimeStamp.millis_overflow;
             }
             // A DateTime tick is 100 ns, so 1 us is 10 ticks.
             long ticks = us * 10;
