@@ -112,6 +112,7 @@ namespace tests
                 w.Write(Encoding.ASCII.GetBytes("12:34:56".PadRight(60, '\0')));
             });
             var config = WriteConfig(0x08010000, info.Data, c => { c.VERSION_INFO_ADDRESS = 0x08010000; c.VERSION_INFO_LENGTH = 128; });
+            Assert.Contains("Fimware version  : ?", FwUpdateConfguration.LoadFromFile(config).ToString());
 
             var (code, output) = Fwtools("PrintVersion", "-CONFIG=" + config);
 
@@ -138,6 +139,7 @@ namespace tests
             var (code, output) = Fwtools("NoSuchCommand");
             Assert.Equal(1, code);
             Assert.Contains("usage: fwtools", output);
+            Assert.NotNull(AssemblyVersionInfo.Version);
             Assert.Contains("-OutputFile (default: firmware.bin)", output);
             Assert.Equal(1, Fwtools().code);
             Assert.Equal(1, Fwtools("SampleConfig", "a.xml", "b.xml").code);

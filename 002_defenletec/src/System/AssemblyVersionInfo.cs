@@ -12,7 +12,8 @@ namespace System
 
 		public static string? InformationalVersion => GetAssemblyAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
-		public static string? Version => GetAssemblyAttribute<AssemblyVersionAttribute>()?.Version;
+		// The compiler keeps the assembly version in the assembly's name, not as an attribute.
+		public static string? Version => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
 
 		public static string? Description => GetAssemblyAttribute<AssemblyDescriptionAttribute>()?.Description;
 

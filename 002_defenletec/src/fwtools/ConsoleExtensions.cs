@@ -24,6 +24,11 @@ namespace de.fenletec.fwtools
         {
             ColorWrite(ConsoleColor.Yellow, "{0} [{1}]: ", prompt, defaultValue);
             var ret = System.Console.ReadLine();
+            if (ret == null && string.IsNullOrWhiteSpace(defaultValue))
+            {
+                // The input has ended and there is no default to answer with.
+                throw new System.IO.EndOfStreamException($"No answer for \"{prompt}\": the input has ended!");
+            }
             if (!string.IsNullOrEmpty(ret))
             {
                 return ret.Trim();

@@ -227,7 +227,7 @@ namespace de.fenletec.fwtools
 
         public void Save()
         {
-            if (string.IsNullOrWhiteSpace(SourceFileName))
+            if (!string.IsNullOrWhiteSpace(SourceFileName))
             {
                 SourceFileName = Path.GetFullPath(SourceFileName);
             }
@@ -258,7 +258,7 @@ namespace de.fenletec.fwtools
         {
             get
             {
-                if ((this.VERSION_INFO_LENGTH == 0) || (this.VERSION_INFO_ADDRESS == 0))
+                if ((this.VERSION_INFO_LENGTH == 0) || (this.VERSION_INFO_ADDRESS == 0) || (this.Data == null))
                 {
                     return new VersionInfo();
                 }

@@ -24,14 +24,15 @@ namespace de.fenletec.fwtools
         }
         public static byte[] ParseStr(string str)
         {
-            return System.Text.Encoding.ASCII.GetBytes(str
+            // Each escape is replaced on its own, so that an escaped backslash ends before the next letter.
+            return System.Text.Encoding.ASCII.GetBytes(System.Text.RegularExpressions.Regex.Replace(str, @"\\[""0trnb\\]", m => m.Value
                 .Replace(@"\""","\"")
                 .Replace(@"\0","\x00")
                 .Replace(@"\t","\t")
                 .Replace(@"\r","\r")
                 .Replace(@"\n","\n")
                 .Replace(@"\b","\x08")
-                .Replace(@"\\","\\"));
+                .Replace(@"\\","\\")));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace de.fenletec.h86version
         public H86Version(Match match)
         {
             Version = (ushort)(double.Parse(match.Groups["version"].Value, CultureInfo.InvariantCulture) * 100.0 + 0.5);
-            Date = DateTime.ParseExact(match.Groups["date"].Value, "yyyy-MM-dd", CultureInfo.CurrentUICulture);
+            Date = DateTime.ParseExact(match.Groups["date"].Value, "yyyy-MM-dd", CultureInfo.InvariantCulture);
             Info = match.Groups["info"].Value;
             Changes = Array.Empty<string>();
         }
