@@ -509,7 +509,7 @@ namespace de.fenletec.RFIDTaster
                 EventHandler<VerifyCrcEventArgs> updateDoneOnRequestNumber = (sender, e) =>
                 {
                     if (e.Request == requestNumber)
-                        done.SetResult(e.Crc);
+                        done.TrySetResult(e.Crc);
                 };
 
                 // The handler is attached before the request goes out, so a reply that arrives at

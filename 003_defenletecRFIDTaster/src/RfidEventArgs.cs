@@ -23,10 +23,11 @@ namespace de.fenletec.RFIDTaster
         public ulong ToNumber()
         {
             ulong num = 0;
-            for (int i = Id.Length - 1; i >= 0; i--)
+            for (int i = Math.Min(Id.Length, 8) - 1; i >= 0; i--)
             {
                 // Big-endian: the first byte becomes the most significant. Example Id {0x01,0x02}
-                // gives 0x0102 = 258. More than eight bytes shift past 64 bits and are lost.
+                // gives 0x0102 = 258. Bytes before the last eight would shift past 64 bits and are
+                // left out.
                 num |= ((ulong)Id[(Id.Length - 1) - i]) << (i*8);
             }
             return num;
