@@ -70,8 +70,13 @@ namespace de.fenletec
                         selectionStart = 0;
                     }
                     richTextBox.SelectionColor = Color.DarkGray;
+                    var textLength = richTextBox.TextLength;
                     // The removed block is replaced by a grey "..." line that marks the cut.
                     richTextBox.SelectedText = "..." + Environment.NewLine;
+                    // A caret after the cut moves up by what the cut took away.
+                    if (selectionStart > 0) {
+                        selectionStart -= textLength - richTextBox.TextLength;
+                    }
                     richTextBox.SelectionStart = richTextBox.TextLength;
                     richTextBox.SelectionLength = 0;
                 }
