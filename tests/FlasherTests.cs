@@ -17,7 +17,7 @@ namespace tests
 
         private static (int code, string output) Flasher(string arguments)
         {
-            var flasher = Path.Combine(Root, "004_defenletecRFIDTaster/bin", Configuration, "net10.0/RFIDTaster.dll");
+            var flasher = Path.Combine(Root, "RFIDTasterFlash/bin", Configuration, "net10.0/RFIDTaster.dll");
             var start = new ProcessStartInfo("script", $"-qec \"dotnet {flasher} -s 1 {arguments}\" /dev/null")
             {
                 RedirectStandardInput = true,
