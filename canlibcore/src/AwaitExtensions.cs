@@ -18,11 +18,10 @@ namespace de.fenletec.canlibcore
             var tcs = new TaskCompletionSource<bool>();
             var rwh = ThreadPool.RegisterWaitForSingleObject(waitHandle,
                 (state, timedOut) => { ((TaskCompletionSource<bool>)state).TrySetResult(!timedOut); }, tcs, timeout, true);
-            Task<bool> ai = tcs.Task;
             // Unregistering once the task completes releases the thread-pool wait registration,
             // which would otherwise stay alive after a single-shot wait.
-            ai.ContinueWith((antecedent) => { return rwh.Unregister(null); });
-            return ai;
+            tcs.Task.ContinueWith((antecedent) => { return rwh.Unregister(null); });
+            return tcs.Task;
         }
     }
 }

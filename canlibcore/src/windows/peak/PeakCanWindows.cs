@@ -292,7 +292,7 @@ namespace de.fenletec.canlibcore.windows.peak
         {
             // Bit 31 of the id selects an extended frame and is masked off before sending. For
             // example, 0x80000123 sends extended id 0x123, and 0x123 sends standard id 0x123.
-            if ((id & 0x80000000) == 0x80000000)
+            if ((id & ICanDevice.CANID_EXTENDED) == ICanDevice.CANID_EXTENDED)
                 SendExtMessage(id & 0x7fffffff, data);
             else
                 SendStdMessage(id & 0x7fffffff, data);
@@ -302,7 +302,7 @@ namespace de.fenletec.canlibcore.windows.peak
         {
             // The extended flag is folded back into bit 31, the same convention SendMessage(uint,
             // byte[]) uses, so echoed and received ids match what callers pass in.
-            uint id = ((msg.MSGTYPE & TPCANMessageType.PCAN_MESSAGE_EXTENDED) == TPCANMessageType.PCAN_MESSAGE_EXTENDED) ? (msg.ID | 0x80000000) : msg.ID;
+            uint id = ((msg.MSGTYPE & TPCANMessageType.PCAN_MESSAGE_EXTENDED) == TPCANMessageType.PCAN_MESSAGE_EXTENDED) ? (msg.ID | ICanDevice.CANID_EXTENDED) : msg.ID;
 
             // Removing the extended bit lets extended data frames fall into the standard case and
             // extended remote frames into the remote case. Any other message type raises no event.
@@ -352,13 +352,13 @@ namespace de.fenletec.canlibcore.windows.peak
                     // Initialize and the bus-off setting both throw on failure. The catch below
                     // then reports the error and the outer loop retries after the wait.
                     ThrowIfNotOkay(PCANBasic.Initialize(_adapter, _baudrate), "Initialize");
-                    SetUIntParameter((TPCANParameter)TPCANParameter.PCAN_BUSOFF_AUTORESET, _busOffAutoReset ? (uint)PCANBasic.PCAN_PARAMETER_ON : (uint)PCANBasic.PCAN_PARAMETER_OFF, true);
+                    SetUIntParameter(TPCANParameter.PCAN_BUSOFF_AUTORESET, _busOffAutoReset ? (uint)PCANBasic.PCAN_PARAMETER_ON : (uint)PCANBasic.PCAN_PARAMETER_OFF, true);
                     using (var evt = new AutoResetEvent(false))
                     {
                         // The receive-event parameter takes the wait handle as a 32-bit value of
                         // size uint.
                         uint evtptr = Convert.ToUInt32(evt.SafeWaitHandle.DangerousGetHandle().ToInt32());
-                        TPCANStatus stsResult = PCANBasic.SetValue(_adapter, (TPCANParameter)TPCANParameter.PCAN_RECEIVE_EVENT, ref evtptr,
+                        TPCANStatus stsResult = PCANBasic.SetValue(_adapter, TPCANParameter.PCAN_RECEIVE_EVENT, ref evtptr,
                             (uint)Marshal.SizeOf<uint>());
                         // A failure to register the event is only reported, and the thread
                         // continues into the wait loop.
