@@ -112,7 +112,6 @@ namespace de.fenletec.fwtools
 
                 Console.WriteLine($"adding settings sector (0x{HARDWARE_INFO_ADDRESS:X8}:...\n{s}");
                 var hardwareInfo = new Sector(HARDWARE_INFO_ADDRESS, HARDWARE_INFO_LENGTH);
-                var pwsb = s.Password.ToCharArray();
                 hardwareInfo.Write(0, (w) =>
                 {
                     w.Write(s.ProjectId);
@@ -178,10 +177,10 @@ namespace de.fenletec.fwtools
             {
                 Console.WriteLine($"Secret is 0x{Secret:X8}");
             }
-            ushort l1 = 0x0100;
-            ushort l2 = 10;
-            outFileWriter.Write(l1);
-            outFileWriter.Write(l2);
+            ushort formatVersion = 0x0100;
+            ushort headerLength = 10;
+            outFileWriter.Write(formatVersion);
+            outFileWriter.Write(headerLength);
             outFileWriter.Write(projectId);
             outFileWriter.Write(hardwareVersion);
             outFileWriter.Write((ushort)FirmwareVersion);
@@ -217,12 +216,11 @@ namespace de.fenletec.fwtools
         public static FwUpdateConfguration LoadFromFile(string fileName)
         {
             var filepath = Path.GetFullPath(fileName);
-            var configFilePath = Path.GetDirectoryName(filepath);
 
-            var xml = filepath.Deserialize<FwUpdateConfguration>();
+            var config = filepath.Deserialize<FwUpdateConfguration>();
 
-            xml.SourceFileName = filepath;
-            return xml;
+            config.SourceFileName = filepath;
+            return config;
         }
 
         public void Save()

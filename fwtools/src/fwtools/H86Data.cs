@@ -213,12 +213,12 @@ namespace de.fenletec.fwtools
                         {
                             var realAddress = (uint)(extendedAddress + r.Address + i);
                             var e = memoryRanges.GetEnumerator();
-                            var mapped = true;
-                            while (mapped && e.MoveNext())
+                            var unmapped = true;
+                            while (unmapped && e.MoveNext())
                             {
-                                mapped = e.Current.SetValue(realAddress, r.Data[i]);
+                                unmapped = e.Current.SetValue(realAddress, r.Data[i]);
                             }
-                            if (mapped)
+                            if (unmapped)
                             {
                                 unmappedAction(realAddress);
                             }

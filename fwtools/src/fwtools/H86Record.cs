@@ -144,10 +144,10 @@ namespace de.fenletec.fwtools
 
             byte calculated = (byte)bytelength;
             calculated += (byte)RecordType;
-            calculated += (byte)((byte)(Address >> 8));
-            calculated += (byte)((byte)(Address & 0xFF));
+            calculated += (byte)(Address >> 8);
+            calculated += (byte)(Address & 0xFF);
 
-            calculated = (byte)(((-Data.Aggregate((byte)calculated, (s, v) => (byte)(s + v)))) & 0xFF);
+            calculated = (byte)(((-Data.Aggregate(calculated, (s, v) => (byte)(s + v)))) & 0xFF);
             if (calculated != lrc)
             {
                 throwError("LRC error!");

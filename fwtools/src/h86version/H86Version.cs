@@ -50,7 +50,6 @@ namespace de.fenletec.h86version
                         previous = version;
                     }
 
-                    version = null;
                     continue;
                 }
 

@@ -22,9 +22,9 @@ namespace de.fenletec.fwtools.commands
             config.LoadHexFiles(Parameters.Length == 0 ? null : Parameters);
 
             var outFile = Path.GetFullPath(OutputFile);
-            using(var written = new BinaryWriter(File.Create(outFile)))
+            using(var writer = new BinaryWriter(File.Create(outFile)))
             {
-                config.WriteBinaryFirmwareFile(written);
+                config.WriteBinaryFirmwareFile(writer);
             }
             Console.WriteLine("Wrote binary data to \"" + outFile + "\".");
             return 0;
