@@ -42,7 +42,7 @@ namespace de.fenletec.RFIDTaster
         const uint FlashSectorSize = 4096;
         const uint FlashBase = 0x08000000;
         const uint FlashSize = 0x180000;
-        const uint ApplicationAddress = FlashBase + 16 * 4096;
+        const uint ApplicationAddress = FlashBase + 16 * FlashSectorSize;
         const int FlashSectorCount = 384;
         int _flashingActive = 0;
         public Task FlashAsync(IEnumerable<RfidTaster> devicesEnum, string filename, WriteOutputDelegate writeOutputDelegate = null, CancellationToken cancellationToken = default(CancellationToken))
@@ -219,7 +219,7 @@ namespace de.fenletec.RFIDTaster
         private void _bus_MessageReceived(object sender, CanMessageEventArgs e)
         {
             // Standard-frame ids 0x700 to 0x707 are ignored and never create a device.
-            if (!e.Extended && (e.Id >= 0x700 && e.Id <= 0x707))
+            if (!e.Extended && (e.Id >= (uint)CanId.Command && e.Id <= (uint)CanId.FwuWriteFlash))
                 return;
             RfidTaster device = null;
             // Retry loop: if another thread adds the same id between the lookup and TryAdd, the

@@ -11,7 +11,7 @@ namespace de.fenletec.RFIDTaster
 {
     public class RfidTaster : INotifyPropertyChanged
     {
-        private readonly ICanDevice _pCan;
+        private readonly ICanDevice _bus;
 
         /// <summary>
         /// The top bit of Id flags an extended identifier and MASK strips it for display.
@@ -71,10 +71,10 @@ namespace de.fenletec.RFIDTaster
         public event EventHandler<VerifyCrcEventArgs> VerifyCrc;
         public event EventHandler<TouchType> Touch;
 
-        public RfidTaster(ICanDevice pCan, uint id)
+        public RfidTaster(ICanDevice bus, uint id)
         {
             Id = id;
-            _pCan = pCan;
+            _bus = bus;
         }
 
         public Options Settings { get; private set; }
@@ -382,10 +382,10 @@ namespace de.fenletec.RFIDTaster
                     break;
                 case ClientEvent.Volume:
                     {
-                        Byte w = e.ReadByte(1);
-                        if (Volume != w)
+                        Byte v = e.ReadByte(1);
+                        if (Volume != v)
                         {
-                            Volume = w;
+                            Volume = v;
                             OnPropertyChanged(nameof(Volume));
                         }
                     }
@@ -487,7 +487,7 @@ namespace de.fenletec.RFIDTaster
         {
             // The CAN identifier names the message type. The target goes in the first four payload
             // bytes: the full Id including the EXTENDED flag, or 0 for a broadcast.
-            _pCan.WriteMessage((uint)canId, (w) => { w.Write(broadCast ? 0U : Id); write.Invoke(w); });
+            _bus.WriteMessage((uint)canId, (w) => { w.Write(broadCast ? 0U : Id); write.Invoke(w); });
         }
 
         /// <summary>

@@ -88,12 +88,12 @@ namespace de.fenletec.RFIDTaster
                         UInt32 _id;
                         // Extended ids are 29 bits, so 1..0x1FFFFFFF is accepted; 0 is rejected
                         // because id 0 means "all devices" further down.
-                        if (UInt32.TryParse(o.id.Substring(0, o.id.Length - 1), out _id) && (_id > 0) && (_id <= 0x1fffffff))
+                        if (UInt32.TryParse(o.id.Substring(0, o.id.Length - 1), out _id) && (_id > 0) && (_id <= ICanDevice.CANID_MASK_X))
                         {
                             // The top bit marks an extended CAN id; e.g. "291x" gives 291 |
                             // 0x80000000 = 0x80000123, which is how FormatId and the device Id
                             // comparison below tell it from standard id 291.
-                            id = (uint)(_id | 0x80000000);
+                            id = _id | RfidTaster.EXTENDED;
                             scanOnly = false;
                         }
                     }
@@ -102,7 +102,7 @@ namespace de.fenletec.RFIDTaster
                         UInt32 _id;
                         // Standard ids are 11 bits, so only 1..0x7FF is accepted; anything else,
                         // including 0, leaves scanOnly set and only a scan runs.
-                        if (UInt32.TryParse(o.id, out _id) && (_id > 0) && (_id <= 0x7ff))
+                        if (UInt32.TryParse(o.id, out _id) && (_id > 0) && (_id <= ICanDevice.CANID_MASK_STD))
                         {
                             id = _id;
                             scanOnly = false;
