@@ -45,10 +45,9 @@ namespace de.fenletec
                 if (richTextBox.Disposing || richTextBox.IsDisposed) {
                     return;
                 }
-                var fmtInfo = this.FormatProvider;
                 // Without arguments the text is taken literally, so braces in plain messages
                 // cannot make string.Format throw.
-                var text = args.Length > 0 ? string.Format(fmtInfo, format, args) : format;
+                var text = args.Length > 0 ? string.Format(this.FormatProvider, format, args) : format;
                 if (newLine) {
                     text += Environment.NewLine;
                 }

@@ -24,7 +24,7 @@ namespace de.fenletec.RFIDTaster
             {
                 // The 33 and 83 kbps entries are 100000/3 and 250000/3 rounded down, so their
                 // labels are shortened.
-                var list = new CanBaudrateItem[] {
+                return new CanBaudrateItem[] {
                     new CanBaudrateItem(){ Text = "5kbps", Value = 5000},
                     new CanBaudrateItem(){ Text = "10kbps", Value = 10000},
                     new CanBaudrateItem(){ Text = "20kbps", Value = 20000},
@@ -38,7 +38,6 @@ namespace de.fenletec.RFIDTaster
                     new CanBaudrateItem(){ Text = "800kbps", Value = 800000},
                     new CanBaudrateItem(){ Text = "1Mbps", Value = 1000000}
                 };
-                return list;
             }
         }
     }
